@@ -36,7 +36,7 @@ namespace ThinkBattery {
 
 	static class BatteryTelemetry {
 		static readonly Guid BatteryClass = new Guid("72631e54-78a4-11d0-bcf7-00aa00b7b32a");
-		const uint QueryTag = 0xA00080, QueryInformation = 0xA00084, QueryStatus = 0xA0008C;
+		const uint QueryTag = 0x294040, QueryInformation = 0x294044, QueryStatus = 0x29404C;
 		const uint SystemBattery = 0x80000000, Relative = 0x40000000, Unknown = 0xFFFFFFFF;
 		[StructLayout(LayoutKind.Sequential)]
 		struct DeviceInterface { public int Size; public Guid ClassGuid; public uint Flags; public IntPtr Reserved; }
