@@ -19,7 +19,7 @@ namespace ThinkBattery.Tests {
 	sealed class Host : IDisposable {
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "thinkbattery-" + Guid.NewGuid().ToString("N"));
 		static Host() {
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "thinkbattery-registry-" + Guid.NewGuid().ToString("N")));
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "thinkbattery-tests-registry"));
 		}
 		public Host() {
 			Directory.CreateDirectory(Folder);
