@@ -65,9 +65,7 @@ namespace ThinkBattery
         {
             lock (gate)
             using (SafeFileHandle handle = Open())
-                ChangeRapid(on,
-                    new Func<uint, uint>(delegate(uint input) { return Native.Ioctl(handle, IOCTL_CHARGE_MODE, input); }),
-                    new Action(delegate { Thread.Sleep(200); }));
+                ChangeRapid(on, input => Native.Ioctl(handle, IOCTL_CHARGE_MODE, input), () => Thread.Sleep(200));
         }
 
         /// <summary>
