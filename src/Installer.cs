@@ -63,14 +63,14 @@ namespace ThinkBattery
             return LegacyAgentRunning()
                 || TaskExists(Legacy.Task)
                 || Directory.Exists(Legacy.InstallDir)
-                || KeyExists(@"SOFTWARE\" + Legacy.Name);
+                || KeyExists(Legacy.Key);
         }
 
         // Limit a previous version had set, or null when that version never
         // got to control the charge thresholds.
         public static int? LegacyLimit()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + Legacy.Name))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Legacy.Key))
             {
                 // A missing key or Enabled = 0 means no limit was in effect; a missing Limit value
                 // falls back to 80 before clamping.
@@ -197,7 +197,7 @@ namespace ThinkBattery
             int legacyHelpers = CountSessionZero(Legacy.Name);
             if (legacyHelpers > 0) found.Add("Background regulator processes: " + legacyHelpers + " (legacy ThinkGood version)");
             if (Directory.Exists(Legacy.InstallDir)) found.Add("Folder " + Legacy.InstallDir + " (legacy ThinkGood version)");
-            if (KeyExists(@"SOFTWARE\" + Legacy.Name)) found.Add("Settings HKLM\\SOFTWARE\\" + Legacy.Name + " (legacy ThinkGood version)");
+            if (KeyExists(Legacy.Key)) found.Add("Settings HKLM\\SOFTWARE\\" + Legacy.Name + " (legacy ThinkGood version)");
             if (Directory.Exists(Legacy.DataDir)) found.Add("Log " + Legacy.DataDir + " (legacy ThinkGood version)");
             return found;
         }
@@ -232,32 +232,32 @@ namespace ThinkBattery
 
         // Removes what the ThinkGood version left behind: scheduled task,
         // service, background processes, folders and settings.
-        static void RemoveLegacy(List<string> log)
+        static void RemoveLegacy(List<string> steps)
         {
             if (TaskExists(Legacy.Task))
             {
                 string o;
                 Run("schtasks.exe", "/End /TN \"" + Legacy.Task + "\"", out o);
                 Run("schtasks.exe", "/Delete /TN \"" + Legacy.Task + "\" /F", out o);
-                log.Add(Legacy.Name + ": removed scheduled task \"" + Legacy.Task + "\".");
+                steps.Add(Legacy.Name + ": removed scheduled task \"" + Legacy.Task + "\".");
             }
             if (ServiceStatus(Legacy.Name) != null)
             {
                 DeleteService(Legacy.Name);
-                log.Add(Legacy.Name + ": removed service \"" + Legacy.Name + "\".");
+                steps.Add(Legacy.Name + ": removed service \"" + Legacy.Name + "\".");
             }
             if (CountSessionZero(Legacy.Name) > 0)
             {
                 KillSessionZero(Legacy.Name);
-                log.Add(Legacy.Name + ": stopped background processes.");
+                steps.Add(Legacy.Name + ": stopped background processes.");
             }
             if (Directory.Exists(Legacy.InstallDir))
-                log.Add(TryDeleteDir(Legacy.InstallDir) ? Legacy.Name + ": removed " + Legacy.InstallDir : Legacy.Name + ": unable to remove " + Legacy.InstallDir);
+                steps.Add(TryDeleteDir(Legacy.InstallDir) ? Legacy.Name + ": removed " + Legacy.InstallDir : Legacy.Name + ": unable to remove " + Legacy.InstallDir);
             // The throwOnMissing argument is false, so a key removed between the check and the
             // delete raises no error.
-            if (KeyExists(@"SOFTWARE\" + Legacy.Name)) { Registry.LocalMachine.DeleteSubKeyTree(Legacy.Key, false); log.Add(Legacy.Name + ": removed settings HKLM\\" + Legacy.Key); }
+            if (KeyExists(Legacy.Key)) { Registry.LocalMachine.DeleteSubKeyTree(Legacy.Key, false); steps.Add(Legacy.Name + ": removed settings HKLM\\" + Legacy.Key); }
             if (Directory.Exists(Legacy.DataDir))
-                log.Add(TryDeleteDir(Legacy.DataDir) ? Legacy.Name + ": removed " + Legacy.DataDir : Legacy.Name + ": unable to remove " + Legacy.DataDir);
+                steps.Add(TryDeleteDir(Legacy.DataDir) ? Legacy.Name + ": removed " + Legacy.DataDir : Legacy.Name + ": unable to remove " + Legacy.DataDir);
         }
 
         // Null when the service does not exist.
