@@ -79,7 +79,7 @@ namespace ThinkBattery {
 						// cbSize must be the fixed struct size, 8 on 64-bit and 6 on 32-bit, not
 						// the allocated size; the device path begins at offset 4.
 						Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 6); // SP_DEVICE_INTERFACE_DETAIL_DATA cbSize.
-						if (!SetupDiGetDeviceInterfaceDetail(devices, ref data, detail, required, out var _, IntPtr.Zero)) throw Native.DriverError(Marshal.GetLastWin32Error());
+						if (!SetupDiGetDeviceInterfaceDetail(devices, ref data, detail, required, out _, IntPtr.Zero)) throw Native.DriverError(Marshal.GetLastWin32Error());
 						using (var handle = Native.OpenDevice(Marshal.PtrToStringUni(IntPtr.Add(detail, 4)))) {
 							if (handle == null) throw new InvalidOperationException("Battery driver access unavailable.");
 							var battery = ReadBattery(handle);
@@ -165,7 +165,7 @@ namespace ThinkBattery {
 			// can be skipped.
 			if (!DeviceIoControl(handle, code, input, (uint)input.Length, output, (uint)size, out var returned, IntPtr.Zero))
 				if (required) throw Native.DriverError(Marshal.GetLastWin32Error()); else return null;
-			if (returned > (uint)size || (exact && returned != size) || (!exact && (returned < 2 || returned % 2 != 0))) {
+			if (returned > size || (exact && returned != size) || (!exact && (returned < 2 || returned % 2 != 0))) {
 				if (required) throw new InvalidOperationException("Incomplete battery driver response."); return null;
 			}
 			// The buffer is trimmed to the returned length so string decoding never sees trailing
