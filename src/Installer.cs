@@ -135,8 +135,7 @@ namespace ThinkBattery
 
         static bool TaskExists(string task)
         {
-            string o;
-            return Run("schtasks.exe", "/Query /TN \"" + task + "\"", out o) == 0;
+            return Run("schtasks.exe", "/Query /TN \"" + task + "\"", out _) == 0;
         }
 
         static bool KeyExists(string key)
@@ -236,9 +235,8 @@ namespace ThinkBattery
         {
             if (TaskExists(Legacy.Task))
             {
-                string o;
-                Run("schtasks.exe", "/End /TN \"" + Legacy.Task + "\"", out o);
-                Run("schtasks.exe", "/Delete /TN \"" + Legacy.Task + "\" /F", out o);
+                Run("schtasks.exe", "/End /TN \"" + Legacy.Task + "\"", out _);
+                Run("schtasks.exe", "/Delete /TN \"" + Legacy.Task + "\" /F", out _);
                 steps.Add(Legacy.Name + ": removed scheduled task \"" + Legacy.Task + "\".");
             }
             if (ServiceStatus(Legacy.Name) != null)
@@ -335,8 +333,7 @@ namespace ThinkBattery
 
         static void Sc(string args)
         {
-            string output;
-            int code = Run("sc.exe", args, out output);
+            int code = Run("sc.exe", args, out _);
             if (code != 0)
                 throw new InvalidOperationException(string.Format("sc {0} failed ({1}): {2}", args.Split(' ')[0], code, Native.WindowsError(code)));
         }
