@@ -61,7 +61,9 @@ namespace ThinkBattery {
 			enabled.Checked = Config.Enabled;
 			layout.Controls.Add(Row(limit, Theme.Label("%", 9.5f, false, false), enabled));
 			limit.ValueChanged += (s, e) => Try(() => Config.Limit = (int)limit.Value);
-			enabled.CheckedChanged += (s, e) => Try(() => Config.Enabled = enabled.Checked);
+			// The limit is saved with the switch, since one carried over from ThinkGood is shown but
+			// not yet stored.
+			enabled.CheckedChanged += (s, e) => Try(() => { Config.Limit = (int)limit.Value; Config.Enabled = enabled.Checked; });
 
 			layout.Controls.Add(Heading("Charge mode"));
 			if (IdeaEnergy.Available) {

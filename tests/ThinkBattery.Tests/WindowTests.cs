@@ -23,6 +23,9 @@ namespace ThinkBattery.Tests {
 					Assert.DoesNotContain("Manufacturer", details.Text);
 					// No settings yet: the limit starts from ThinkGood's.
 					Assert.Equal(70, Host.Controls(form).OfType<NumericUpDown>().Single().Value);
+					// Switching the limit on saves it, though it was never changed.
+					Host.Controls(form).OfType<CheckBox>().Single(c => c.Text == "Keep the charge under the limit").Checked = true;
+					Assert.Equal(70, Config.Limit);
 				});
 			}
 		}
